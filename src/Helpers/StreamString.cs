@@ -1,0 +1,57 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Text;
+
+namespace SetupTool.Helpers
+{
+    /// <summary>
+    /// Each string is framed as a two-byte big-endian byte count followed by UTF-16LE bytes without
+    /// a BOM. For example, "ab" is written as 00 04 61 00 62 00.
+    /// </summary>
+    public class StreamString
+    {
+        private Stream ioStream;
+        private UnicodeEncoding streamEncoding;
+
+        public StreamString(Stream ioStream)
+        {
+            this.ioStream = ioStream;
+            streamEncoding = new UnicodeEncoding();
+        }
+
+        public string ReadString()
+        {
+            int len = 0;
+
+            // The high byte comes first, so bytes 0x01 0x02 give a length of 258.
+            len = ioStream.ReadByte() * 256;
+            len += ioStream.ReadByte();
+            if (len > 0)
+            {
+                var inBuffer = new byte[len];
+                ioStream.Read(inBuffer, 0, len);
+                return streamEncoding.GetString(inBuffer);
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        public int WriteString(string outString)
+        {
+            byte[] outBuffer = streamEncoding.GetBytes(outString);
+            int len = outBuffer.Length;
+            if (len > UInt16.MaxValue)
+            {
+                len = (int)UInt16.MaxValue;
+            }
+            ioStream.WriteByte((byte)(len / 256));
+            ioStream.WriteByte((byte)(len & 255));
+            ioStream.Write(outBuffer, 0, len);
+            ioStream.Flush();
+            return outBuffer.Length + 2;
+        }
+    }
+}
