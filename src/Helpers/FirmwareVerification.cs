@@ -72,7 +72,7 @@ namespace SetupTool.Helpers
                             byte[] data = File.ReadAllBytes(firmwarePath);
 
                             // Perform verification
-                            isVerified = csp.VerifyData(data, typeof(System.Security.Cryptography.SHA256), signedMessage);
+                            isVerified = csp.VerifyData(data, "SHA256", signedMessage);
 
                             if (!isVerified)
                             {
