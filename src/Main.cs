@@ -56,7 +56,7 @@ namespace SetupTool
 
         public void RefreshDevices()
         {
-            browser.ExecuteScriptAsync("refreshDevices");
+            browser.ExecuteScriptAsync("refreshDevices()");
         }
 
         public void RefreshDeviceSettings(string serialKey)
@@ -71,7 +71,7 @@ namespace SetupTool
 
         public void RefreshApplicationSettings()
         {
-            browser.ExecuteScriptAsync("refreshApplicationSettings");
+            browser.ExecuteScriptAsync("refreshApplicationSettings()");
         }
 
         public void GoTo(string screenName)
