@@ -28,7 +28,7 @@ namespace SetupTool.Softphones.Avaya
         {
             this.deviceDataProvider = deviceDataProvider;
             client = new AvayaClient(clientName);
-            client.CallsChanged += c => ReportCalls();
+            client.CallsChanged += c => ReportCalls(GetCallStates());
             client.AudioDeviceChanged += c => SyncActiveDevice(false);
         }
 
@@ -99,12 +99,13 @@ namespace SetupTool.Softphones.Avaya
                         return;
                     }
                     logger.Info("{0} uses device \"{1}\"", Name, serialKey);
+                    List<SoftphoneCallState> callStates = GetCallStates();
                     if (!string.IsNullOrEmpty(ActiveDeviceSerialKey))
                     {
-                        BeforTransferCallStates(GetCallStates(), serialKey);
+                        BeforTransferCallStates(callStates, serialKey);
                     }
                     ActiveDeviceSerialKey = serialKey;
-                    ReportCalls();
+                    ReportCalls(callStates);
                 }
             }
             catch (Exception ex)
@@ -150,9 +151,9 @@ namespace SetupTool.Softphones.Avaya
             }).ToList();
         }
 
-        private void ReportCalls()
+        private void ReportCalls(List<SoftphoneCallState> callStates)
         {
-            UpdateMultiCallDeviceState(ActiveDeviceSerialKey, new SoftphoneMultiCallState { Softphone = this, CallStates = GetCallStates() });
+            UpdateMultiCallDeviceState(ActiveDeviceSerialKey, new SoftphoneMultiCallState { Softphone = this, CallStates = callStates });
         }
     }
 }
