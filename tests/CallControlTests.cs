@@ -40,7 +40,8 @@ namespace SetupTool.Tests
         {
             string client = Path.Combine(simulation, "avaya-equinox.json");
             File.WriteAllText(client, "{\"audioDevice\":\"Headset Earphone (DECT Base 100)\",\"calls\":[{\"id\":\"7\",\"state\":\"Ringing\"}]}");
-            softphonesList.Register(new AvayaEquinox(provider));
+            var equinox = new AvayaEquinox(provider);
+            softphonesList.Register(equinox);
             Assert.True(TestEnvironment.WaitFor(() => DeviceState == "Ringing"));
 
             TestEnvironment.Press(devicePath, "HS_EVENT_PHONE_OFFHOOK");
@@ -51,6 +52,14 @@ namespace SetupTool.Tests
             TestEnvironment.Press(devicePath, "HS_EVENT_HOOK");
             Assert.True(TestEnvironment.WaitFor(() => DeviceState == ""));
             Assert.Empty((JArray)JObject.Parse(File.ReadAllText(client))["calls"]);
+
+            // The client quits and starts again with a call ringing; the device it used last is
+            // still set, as when the quit is seen before the client's audio device goes.
+            File.Delete(client);
+            Assert.True(TestEnvironment.WaitFor(() => !equinox.Connected));
+            equinox.ActiveDeviceSerialKey = "FP-0001";
+            File.WriteAllText(client, "{\"audioDevice\":\"Headset Earphone (DECT Base 100)\",\"calls\":[{\"id\":\"9\",\"state\":\"Ringing\"}]}");
+            Assert.True(TestEnvironment.WaitFor(() => DeviceState == "Ringing"));
         }
 
         private static SoftphoneCallState Call(string uid, bool ringing = false, bool held = false)

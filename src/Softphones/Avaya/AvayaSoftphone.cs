@@ -41,6 +41,8 @@ namespace SetupTool.Softphones.Avaya
                 if (client.IsRunning && !Connected)
                 {
                     client.Register(ApplicationName);
+                    // The device of an earlier connection is forgotten, so the sync below reports the calls.
+                    ActiveDeviceSerialKey = string.Empty;
                     RaiseConnectedEvent();
                     SyncActiveDevice(false);
                 }
