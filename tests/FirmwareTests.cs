@@ -58,13 +58,17 @@ namespace SetupTool.Tests
             string devicePath = TestEnvironment.PlugIn(simulation, "fp1.json");
             UpdatesInfoCache.RefreshFirmwareUpdateInfo(provider.GetDevice("FP-0001"));
 
+            // A removal reported before the update notices it stops the update.
             Task<string> update = Task.Run(() => hostInterop.UpdateFirmware("FP-0001"));
             Assert.True(TestEnvironment.WaitFor(() => File.ReadAllText(devicePath).Contains("firmwareUpdateProgress")));
-            File.Delete(devicePath);
             hostInterop.RemoveDevice("FP-0001");
+            Assert.Equal("ERROR_FWU_FAILED", (string)JObject.Parse(await update)["error"]["type"]);
 
+            update = Task.Run(() => hostInterop.UpdateFirmware("FP-0001"));
+            Assert.True(TestEnvironment.WaitFor(() => File.ReadAllText(devicePath).Contains("firmwareUpdateProgress")));
+            File.Delete(devicePath);
             Assert.Equal("ERROR_DEVICE_NOT_FOUND", (string)JObject.Parse(await update)["error"]["type"]);
-            Assert.Equal(new[] { "FP-0001" }, done);
+            Assert.Equal(new[] { "FP-0001", "FP-0001" }, done);
         }
 
         [Fact]

@@ -125,9 +125,8 @@ namespace SetupTool.Tests
         [Fact]
         public void FailingChecksAreRetriedUpToMaxRepeatCount()
         {
+            // With the server down the application check fails, so it is retried.
             server.Dispose();
-            monitor.CheckForUpdates();
-
             int calls = 0;
             new ExponentialBackoffTaskRepeater(() => { calls++; UpdatesInfoCache.RefreshApplicationUpdateInfo(); })
             {
