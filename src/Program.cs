@@ -294,7 +294,7 @@ namespace SetupTool
                         {
                             logFilePath = Path.GetFullPath(fileTarget.FileName.Render(LogEventInfo.CreateNullEvent()));
                             var file = new StreamReader(logFilePath);
-                            firstLineLogFile = file.ReadLine();
+                            firstLineLogFile = file.ReadLine() ?? string.Empty;
                             file.Close();
                         }
                         catch (Exception)

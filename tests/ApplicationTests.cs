@@ -53,6 +53,25 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void LogFileIsArchivedOnlyWhenItsHeaderIsAnother()
+        {
+            string logFile = Path.Combine(TestEnvironment.NewSimulation(), "SetupTool.log");
+            var target = new FileTarget("logfile") { FileName = logFile };
+            var config = new LoggingConfiguration();
+            config.AddTarget(target);
+            LogManager.Configuration = config;
+            MethodInfo setLogHeader = typeof(Program).GetMethod("SetLogHeader", BindingFlags.NonPublic | BindingFlags.Static);
+
+            File.WriteAllText(logFile, "");
+            setLogHeader.Invoke(null, new object[] { "1.0.0.0", "2026-12-14 10:00" });
+            Assert.False(target.ArchiveOldFileOnStartup);
+
+            File.WriteAllText(logFile, "-------- Application Version:0.9.0.0, Build date:2026-01-01 10:00 --------\n");
+            setLogHeader.Invoke(null, new object[] { "1.0.0.0", "2026-12-14 10:00" });
+            Assert.True(target.ArchiveOldFileOnStartup);
+        }
+
+        [Fact]
         public void ConfigFileIsRestoredFromItsBackup()
         {
             string folder = TestEnvironment.NewSimulation();
