@@ -130,6 +130,40 @@ namespace SetupTool.Tests
             }
         }
 
+        private class SlowSoftphone : SoftphoneBase
+        {
+            public int Passes;
+            public override string Name => "Slow phone";
+            public override USBInterfaceType USBInterfaceType => USBInterfaceType.HIDAPI;
+
+            protected override void ConnectToSoftphone()
+            {
+                Interlocked.Increment(ref Passes);
+                // Longer than Disable waits for the worker.
+                Thread.Sleep(3000);
+            }
+        }
+
+        [Fact]
+        public void SoftphoneEnabledAgainIsPolledByOneWorker()
+        {
+            var softphone = new SlowSoftphone();
+            softphone.Enable();
+            Thread.Sleep(100);
+            softphone.Disable();
+            softphone.Enable();
+            try
+            {
+                // The first worker wakes up in this second; it must not poll again.
+                Thread.Sleep(2000);
+                Assert.Equal(2, softphone.Passes);
+            }
+            finally
+            {
+                softphone.Disable(true);
+            }
+        }
+
         [Fact]
         public void HeadsetEventsReachOnlyTheSoftphoneOfTheirCall()
         {

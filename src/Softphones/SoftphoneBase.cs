@@ -51,14 +51,15 @@ namespace SetupTool.Softphones
                     Enabled = false;
                     ShutDownMode = shutDownMode;
 
-                    BeforeStayingConnectedStopped();
-
                     // Waits at most 2 seconds; after that the reference is dropped even if the
-                    // thread is still running.
+                    // thread is still running, and the thread ends after its current pass.
                     if (!workerThread.Join(2000))
                     {
                         logger.Warn("Worker thread for \"{0}\" softphone was not stopped!", Name);
                     }
+
+                    // After the Join, so a connect from the worker's last pass comes before it.
+                    BeforeStayingConnectedStopped();
 
                     workerThread = null;
 
@@ -103,11 +104,12 @@ namespace SetupTool.Softphones
         }
 
         /// <summary>
-        /// Runs until Enabled is cleared; ConnectToSoftphone has to block or sleep between passes.
+        /// Runs until Enabled is cleared or another thread has become the worker; ConnectToSoftphone
+        /// has to block or sleep between passes.
         /// </summary>
         private void StayConnected()
         {
-            while (Enabled && !DoNotConnect)
+            while (Enabled && !DoNotConnect && workerThread == Thread.CurrentThread)
             {
                 ConnectToSoftphone();
             }
