@@ -618,8 +618,8 @@ namespace SetupTool
             try
             {
                 DisplayFormMethod displayFormMethod;
-                // A hidden form is handled by CreateMainForm, which shows it but does not go to
-                // screenName; only a visible form is sent to the screen.
+                // A missing or hidden form is handled by CreateMainForm, a visible one is brought
+                // to the front; both go to screenName.
                 if (MainForm == null || !MainForm.Visible)
                 {
                     displayFormMethod = new DisplayFormMethod(CreateMainForm);
@@ -673,6 +673,10 @@ namespace SetupTool
                         {
                             MainForm.Show();
                             MainForm.Activate();
+                        }
+                        if (!String.IsNullOrEmpty(screenName))
+                        {
+                            MainForm.GoTo(screenName);
                         }
                     }
                 }

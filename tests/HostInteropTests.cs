@@ -89,6 +89,27 @@ namespace SetupTool.Tests
             }
         }
 
+        [Fact]
+        public void HiddenWindowIsShownOnTheRequestedScreen()
+        {
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Program.MainForm = new Main(hostInterop, "embed://Embed/index.html", "en-US", "");
+            try
+            {
+                typeof(Program).GetMethod("ShowMainForm", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "firmware-update", false });
+                Assert.True(Program.MainForm.Visible);
+                Assert.Contains("goTo(\"firmware-update\")", output.ToString());
+            }
+            finally
+            {
+                Program.MainForm.Dispose();
+                Program.MainForm = null;
+                Console.SetOut(console);
+            }
+        }
+
         private class Request : IRequest
         {
             public string Url { get; set; }
