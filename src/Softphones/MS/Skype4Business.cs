@@ -38,10 +38,9 @@ namespace SetupTool.Softphones.MS
                 if (Connected)
                 {
                     RaiseDisconnectedEvent();
-                    // Drops the client only after a reported disconnect, so the next pass fetches
-                    // a new one.
-                    client = null;
                 }
+                // Drops the client after any failure, so the next pass fetches a new one.
+                client = null;
             }
             finally
             {
