@@ -98,8 +98,8 @@ namespace SetupTool
                     deviceDataProvider = new HsDeviceDataProvider();
 
                     webUIBaseUrl = "embed://Embed/index.html";
-                    // The --culture-name argument is passed on but GetUICultureName ignores it, so
-                    // the name is always the current thread culture.
+                    // The --culture-name argument wins; without it the UI culture of the
+                    // ApplicationLanguage setting is used.
                     cultureName =
                         GetUICultureName(
                             args.FirstOrDefault(p =>
@@ -180,6 +180,7 @@ namespace SetupTool
             }
             catch (ConfigurationErrorsException ex)
             {
+                logger.Error(ex);
                 var filename = ex.Filename;
 
                 // Walks down the InnerException chain until some ConfigurationErrorsException
@@ -190,8 +191,7 @@ namespace SetupTool
                     innerEx = innerEx.InnerException;
                 }
                 // Only when a backup is restored does the app restart with the restored file;
-                // otherwise the exception is swallowed and the process ends with no window and no
-                // log entry.
+                // otherwise the process ends with no window, after the log entry above.
                 if (ConfigsHelper.TryToRestoreConfigFileFromBackup(filename))
                 {
                     logger.Warn("Configs were restored from backup because of config file corruption.");
@@ -209,7 +209,7 @@ namespace SetupTool
 
         private static string GetUICultureName(string param)
         {
-            return Thread.CurrentThread.CurrentCulture.Name;
+            return param != null ? param.Substring(param.IndexOf('=') + 1) : Thread.CurrentThread.CurrentUICulture.Name;
         }
 
         private static void SystemEvents_PowerModeChanged(object sender, PowerModeChangedEventArgs e)
@@ -485,11 +485,12 @@ namespace SetupTool
             {
                 // Each audio capture endpoint is mapped back to a serial key by its friendly name;
                 // every matching endpoint takes the headset's mute state.
-                var enumerator = new MMDeviceEnumerator();
+                using var enumerator = new MMDeviceEnumerator();
 
                 //Get the AudioEndpointVolume of the audio capture device
                 foreach (var item in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active))
                 {
+                    using var endpoint = item;
                     var friendlyName = item.FriendlyName;
                     var serialKey = deviceDataProvider.GetSerialKeyFromFriendlyName(friendlyName, AudioDeviceType.input);
 

@@ -30,7 +30,11 @@ namespace SetupTool.Helpers
             if (len > 0)
             {
                 var inBuffer = new byte[len];
-                ioStream.Read(inBuffer, 0, len);
+                // A pipe may hand the bytes over in several chunks.
+                for (int read = 0, count = 1; read < len && count > 0; read += count)
+                {
+                    count = ioStream.Read(inBuffer, read, len - read);
+                }
                 return streamEncoding.GetString(inBuffer);
             }
             else
