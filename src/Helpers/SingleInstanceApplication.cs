@@ -182,11 +182,11 @@ namespace SetupTool.Helpers
 			var config = NLog.LogManager.Configuration;
 			List<Target> targets = NLog.LogManager.Configuration.AllTargets.ToList();
 			//Loop over all NLog targets
-			string[] allowArchiveOnStartupNLogFileTargetsefullTagetList = Properties.Settings.Default.AllowArchiveOnStartupNLogFileTargets.Split(',');
+			string[] archiveTargetNames = Properties.Settings.Default.AllowArchiveOnStartupNLogFileTargets.Split(',');
 			foreach (Target tg in targets)
 			{
 				//Find listed file targets only
-				if (allowArchiveOnStartupNLogFileTargetsefullTagetList.Contains(tg.Name) && tg is FileTarget)
+				if (archiveTargetNames.Contains(tg.Name) && tg is FileTarget)
 				{
 					FileTarget trgt = (FileTarget)tg;
 					// Setting ArchiveOldFileOnStartup and assigning the configuration again makes
