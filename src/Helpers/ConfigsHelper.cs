@@ -55,8 +55,7 @@ namespace SetupTool.Helpers
         /// </summary>
         public static void ClearServerConfig(string deviceId)
         {
-            ConfigFromUpdateServer emptyConfig = EmptyConfig(deviceId);
-            SaveServerConfig(emptyConfig);
+            SaveServerConfig(EmptyConfig(deviceId));
         }
 
         public static ConfigFromUpdateServer GetSavedServerConfig(string deviceId)
@@ -72,8 +71,7 @@ namespace SetupTool.Helpers
                 configs = JsonHelper.FromJson<List<ConfigFromUpdateServer>>(configJson);
             }
             // Never returns null; a device with nothing stored gets a fresh empty config.
-            var result = configs.Find((ConfigFromUpdateServer c) => c.DeviceId == deviceId) ?? EmptyConfig(deviceId);
-            return result;
+            return configs.Find((ConfigFromUpdateServer c) => c.DeviceId == deviceId) ?? EmptyConfig(deviceId);
         }
 
         public static void TryBackupConfigFile()

@@ -22,10 +22,8 @@ namespace SetupTool.Helpers
 
         public string ReadString()
         {
-            int len = 0;
-
             // The high byte comes first, so bytes 0x01 0x02 give a length of 258.
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             if (len > 0)
             {
@@ -49,7 +47,7 @@ namespace SetupTool.Helpers
             int len = outBuffer.Length;
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
