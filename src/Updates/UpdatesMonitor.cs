@@ -74,7 +74,7 @@ namespace SetupTool.Updates
             const string HOUR_PREFIX = "Hour_";
             const string SECONDS_PREFIX = "Seconds_";
 
-            string DEFAULT_PREFIX = HOUR_PREFIX + DEFAULT_INTERVAL;
+            string DEFAULT_INTERVAL_SETTING = HOUR_PREFIX + DEFAULT_INTERVAL;
 
             // Cleared first so that any path but the Seconds branch leaves the normal interval in
             // effect.
@@ -99,7 +99,7 @@ namespace SetupTool.Updates
                 if (!int.TryParse(hoursString, out hours))
                 {
                     hours = DEFAULT_INTERVAL;
-                    Properties.Settings.Default.UpdatesCheckInterval = DEFAULT_PREFIX;
+                    Properties.Settings.Default.UpdatesCheckInterval = DEFAULT_INTERVAL_SETTING;
                     Properties.Settings.Default.Save();
                 }
 
@@ -108,7 +108,7 @@ namespace SetupTool.Updates
                 if (hours < DEFAULT_INTERVAL) // 'DEFAULT_INTERVAL' is a minimun valid interval value
                 {
                     hours = DEFAULT_INTERVAL;
-                    Properties.Settings.Default.UpdatesCheckInterval = DEFAULT_PREFIX;
+                    Properties.Settings.Default.UpdatesCheckInterval = DEFAULT_INTERVAL_SETTING;
                     Properties.Settings.Default.Save();
                 }
 
@@ -116,9 +116,9 @@ namespace SetupTool.Updates
             }
             else
             {
-                seconds = 86400; // 24 hours  
+                seconds = DEFAULT_INTERVAL * 60 * 60;
 
-                Properties.Settings.Default.UpdatesCheckInterval = DEFAULT_PREFIX;
+                Properties.Settings.Default.UpdatesCheckInterval = DEFAULT_INTERVAL_SETTING;
                 Properties.Settings.Default.Save();
             }
 
