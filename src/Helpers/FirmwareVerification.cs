@@ -36,8 +36,8 @@ namespace SetupTool.Helpers
                 {
                     string versionInfo = "";
                     Program.GetVersionInfo(ref versionInfo);
-                    // Version strings starting with "0." select the trial certificate. Every other
-                    // version uses the release certificate.
+                    // Version strings starting with "0." select the developer-version certificate.
+                    // Every other version uses the release certificate.
                     bool isNormalVersion = !versionInfo.StartsWith("0.");
 
                     // Certificate paths resolve against the executable's folder, so the working
